@@ -1,0 +1,18 @@
+using System.Runtime.CompilerServices;
+
+namespace LicenseHelpers
+{
+    /// <summary>
+    /// Each member calls ApplicationEvents.qJI() afresh instead of keeping the context.
+    /// </summary>
+    internal static class LicenseAccessor
+    {
+        [SpecialName]
+        public static LicenseModel.LicenseContext GetLicenseContext() => ApplicationEvents.qJI();
+        /// <summary>
+        /// Returns the override-aware type, not the raw product type.
+        /// </summary>
+        [SpecialName]
+        public static ValidationStatus GetCurrentProductType() => ApplicationEvents.qJI().ReadEffectiveType();
+    }
+}
