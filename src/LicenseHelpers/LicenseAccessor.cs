@@ -3,16 +3,16 @@ using System.Runtime.CompilerServices;
 namespace LicenseHelpers
 {
     /// <summary>
-    /// Each member calls ApplicationEvents.qJI() afresh instead of keeping the context.
+    /// Each member calls ApplicationEvents.Instance() afresh instead of keeping the context.
     /// </summary>
     internal static class LicenseAccessor
     {
         [SpecialName]
-        public static LicenseModel.LicenseContext GetLicenseContext() => ApplicationEvents.qJI();
+        public static LicenseModel.LicenseContext GetLicenseContext() => ApplicationEvents.Instance();
         /// <summary>
         /// Returns the override-aware type, not the raw product type.
         /// </summary>
         [SpecialName]
-        public static ValidationStatus GetCurrentProductType() => ApplicationEvents.qJI().ReadEffectiveType();
+        public static ValidationStatus GetCurrentProductType() => ApplicationEvents.Instance().ReadEffectiveType();
     }
 }

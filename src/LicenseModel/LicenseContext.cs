@@ -58,8 +58,8 @@ namespace LicenseModel
         /// LicenseServer and the server text start from the same value but are separate fields;
         /// writing one leaves the other unchanged.
         /// </summary>
-        private string licenseServer = Utilities.eq(804);
-        private string serverText = Utilities.eq(804);
+        private string licenseServer = Utilities.GetString(804);
+        private string serverText = Utilities.GetString(804);
 
         internal LicenseContext()
         {
@@ -298,7 +298,7 @@ namespace LicenseModel
             {
                 // Monitor.Enter with the ref flag lets finally release the lock only if it was
                 // actually taken.
-                syncRoot = ActivationLicenseProvider.gm;
+                syncRoot = ActivationLicenseProvider.SyncRoot;
                 flag = false;
                 Monitor.Enter(syncRoot, ref flag);
                 ActivationLicenseProvider.ku(true);
@@ -313,7 +313,7 @@ namespace LicenseModel
                     data = new ActivationLicenseProvider.LicenseData();
                 // SaveLicenseData applies this replacement pair the other way round, so changing
                 // one side means changing the other.
-                return data.od.Replace(Utilities.eq(1520), Utilities.eq(1156));
+                return data.od.Replace(Utilities.GetString(1520), Utilities.GetString(1156));
             }
             catch { }
             finally
@@ -334,7 +334,7 @@ namespace LicenseModel
                 bool flag = false;
                 try
                 {
-                    syncRoot = ActivationLicenseProvider.gm;
+                    syncRoot = ActivationLicenseProvider.SyncRoot;
                     flag = false;
                     Monitor.Enter(syncRoot, ref flag);
                     // The record is read again under the lock before writing, so only od changes
@@ -347,7 +347,7 @@ namespace LicenseModel
                     if (ReferenceEquals(data, null))
                         data = new ActivationLicenseProvider.LicenseData();
                     // A null value throws here; the catch swallows it and nothing is saved.
-                    data.od = value.Replace(Utilities.eq(1156), Utilities.eq(1520));
+                    data.od = value.Replace(Utilities.GetString(1156), Utilities.GetString(1520));
                     ActivationLicenseProvider.SaveLicense(ref data, GetType(), true, null);
                 }
                 catch { }

@@ -15,8 +15,11 @@ namespace Licensing
 {
     internal partial class ActivationLicenseProvider : System.ComponentModel.LicenseProvider
     {
+        [System.Web.Services.WebServiceBindingAttribute(Namespace = "http://tempuri.org/")]
         internal partial class ActivationServiceClient : System.Web.Services.Protocols.SoapHttpClientProtocol
         {
+            private StatusChangedHandler completedDelegate;
+            private System.Threading.SendOrPostCallback invokeCompletedCallback;
             public event StatusChangedHandler ActivateCompleted
             {
                 add
@@ -176,11 +179,11 @@ namespace Licensing
             {
                 if ((System.DateTime.Now.Subtract(lastBeat).TotalSeconds > timeoutSeconds))
                 {
-                    if (ApplicationEvents.Instance().IsNetworkMode) ApplicationEvents.Instance().NetworkStatus = ValidationStatus.ServerTimeout;
+                    if (ApplicationEvents.Instance().ReadNetworked()) ApplicationEvents.Instance().WriteSecondaryType(ValidationStatus.ServerTimeout);
                     else
                     {
-                        if (ApplicationEvents.Instance().GetStorageKind() == Storage.StorageKind.HardDisk) ApplicationEvents.Instance().SaveToDisk(ValidationStatus.ServerTimeout);
-                        if (ApplicationEvents.Instance().GetStorageKind() == Storage.StorageKind.ExternalAssembly) ApplicationEvents.Instance().SaveToAssembly(ValidationStatus.ServerTimeout);
+                        if (ApplicationEvents.Instance().ReadStorageKind() == Storage.StorageKind.HardDisk) ApplicationEvents.Instance().WriteTertiaryType(ValidationStatus.ServerTimeout);
+                        if (ApplicationEvents.Instance().ReadStorageKind() == Storage.StorageKind.ExternalAssembly) ApplicationEvents.Instance().WriteTertiaryType(ValidationStatus.ServerTimeout);
                     }
                     ReleaseTimer();
                     ApplicationEvents.RaiseLicenseLost();
@@ -482,11 +485,11 @@ namespace Licensing
                 }
                 if ((System.DateTime.Now.Subtract(lastActivity).TotalSeconds > timeoutSeconds))
                 {
-                    if (ApplicationEvents.Instance().IsNetworkMode) ApplicationEvents.Instance().NetworkStatus = ValidationStatus.ServerTimeout;
+                    if (ApplicationEvents.Instance().ReadNetworked()) ApplicationEvents.Instance().WriteSecondaryType(ValidationStatus.ServerTimeout);
                     else
                     {
-                        if (ApplicationEvents.Instance().GetStorageKind() == Storage.StorageKind.HardDisk) ApplicationEvents.Instance().SaveToDisk(ValidationStatus.ServerTimeout);
-                        if (ApplicationEvents.Instance().GetStorageKind() == Storage.StorageKind.ExternalAssembly) ApplicationEvents.Instance().SaveToAssembly(ValidationStatus.ServerTimeout);
+                        if (ApplicationEvents.Instance().ReadStorageKind() == Storage.StorageKind.HardDisk) ApplicationEvents.Instance().WriteTertiaryType(ValidationStatus.ServerTimeout);
+                        if (ApplicationEvents.Instance().ReadStorageKind() == Storage.StorageKind.ExternalAssembly) ApplicationEvents.Instance().WriteTertiaryType(ValidationStatus.ServerTimeout);
                     }
                     DisposeTimer();
                     ApplicationEvents.RemoveSession(SessionKey);
@@ -497,6 +500,149 @@ namespace Licensing
             static ChannelSession()
             {
                 sessions = new Dictionary<string, ChannelSession>();
+            }
+        }
+
+        internal static class StorePaths
+        {
+            internal static string mg = @"Software\BELTENIA\";
+            internal static string mj = @"Software\Classes\BELTENIA\";
+            internal static string mk = System.IO.Path.DirectorySeparatorChar + "BELTENIA" + System.IO.Path.DirectorySeparatorChar;
+            internal static string mu = "";
+            internal const string ExpirationDateToken = "%ExpirationDate%";
+            internal const string CurrentDateToken = "%CurrentDate%";
+            internal const string DaysUsedToken = "%DaysUsed%";
+            internal const string DayLimitToken = "%DayLimit%";
+            internal const string DaysLeftToken = "%DaysLeft%";
+            internal const string UsesToken = "%Uses%";
+            internal const string UseLimitToken = "%UseLimit%";
+            internal const string UsesLeftToken = "%UsesLeft%";
+        }
+
+        /// <summary>
+        /// The stored record: ob is its revision, od the licence text, og the machine key parts and
+        /// oh the product code in Base64. op stamps and encrypts it; oj reads it back and throws on
+        /// text that is no such record.
+        /// </summary>
+        internal class LicenseData
+        {
+            internal long ob;
+            internal string od = "";
+            internal string og = "";
+            internal string oh = "";
+            internal System.DateTime LastRunDate = System.DateTime.Now;
+            internal System.DateTime LastDay = System.DateTime.Today;
+            internal int DaysUsed;
+            internal int UseCount;
+            internal string op(byte[] key, byte[] iv)
+            {
+                ob = System.DateTime.UtcNow.Ticks;
+                MemoryStream plain = new MemoryStream();
+                BinaryWriter writer = new BinaryWriter(plain);
+                writer.Write(ob);
+                writer.Write(od);
+                writer.Write(og);
+                writer.Write(oh);
+                writer.Write(LastRunDate.ToBinary());
+                writer.Write(LastDay.ToBinary());
+                writer.Write(DaysUsed);
+                writer.Write(UseCount);
+                writer.Flush();
+                byte[] data = plain.ToArray();
+                SymmetricAlgorithm cipher = Utilities.CreateCipher();
+                cipher.Mode = CipherMode.CBC;
+                return System.Convert.ToBase64String(cipher.CreateEncryptor(key, iv).TransformFinalBlock(data, 0, data.Length));
+            }
+            internal void oj(string text, byte[] key, byte[] iv)
+            {
+                byte[] data = System.Convert.FromBase64String(text);
+                SymmetricAlgorithm cipher = Utilities.CreateCipher();
+                cipher.Mode = CipherMode.CBC;
+                BinaryReader reader = new BinaryReader(new MemoryStream(cipher.CreateDecryptor(key, iv).TransformFinalBlock(data, 0, data.Length)));
+                long revision = reader.ReadInt64();
+                string licenseText = reader.ReadString();
+                string keyParts = reader.ReadString();
+                string code = reader.ReadString();
+                System.DateTime lastRun = System.DateTime.FromBinary(reader.ReadInt64());
+                System.DateTime lastDay = System.DateTime.FromBinary(reader.ReadInt64());
+                int daysUsed = reader.ReadInt32();
+                int useCount = reader.ReadInt32();
+                if (reader.BaseStream.Position != reader.BaseStream.Length) throw new System.IO.InvalidDataException();
+                ob = revision; od = licenseText; og = keyParts; oh = code; LastRunDate = lastRun; LastDay = lastDay; DaysUsed = daysUsed; UseCount = useCount;
+            }
+        }
+
+        /// <summary>
+        /// The licence's settings. Its text is Base64 of signed data (a 4-byte signature length,
+        /// the signature, the body) whose body holds UTF-8 lines of name=value, one per field.
+        /// </summary>
+        internal class LicenseRequest
+        {
+            internal string pa = "", pb = "", pu = "", rk = "", rm = "", LeaseExpiredMessage = "", TriggerMessage = "", ExpirationDateMessage = "", DayLimitMessage = "", UseLimitMessage = "";
+            internal bool pe, pf, pg, ph, pi, pn, qo, qy, ra, ShowLeaseExpiredMessage, ExitOnExpiry, UseTriggerThreshold, IsEvaluation, ShowTriggerMessage, ShowExpirationDateMessage, ShowDayLimitMessage, ShowUseLimitMessage;
+            internal int pw, DayLimit, UseLimit;
+            internal System.DateTime ExpirationDate;
+            /// <summary>
+            /// True only for a PKCS#1 v1.5 SHA-256 signature of the body under DefaultKeyBytes and
+            /// exponent 65537; false, never a throw, for anything else.
+            /// </summary>
+            internal static bool IsValidResponse(byte[] data)
+            {
+                try
+                {
+                    int signatureLength = System.BitConverter.ToInt32(data, 0);
+                    if (signatureLength < 0 || signatureLength > data.Length - 4) return false;
+                    byte[] signature = new byte[signatureLength];
+                    System.Array.Copy(data, 4, signature, 0, signatureLength);
+                    byte[] hash = SHA256.Create().ComputeHash(data, 4 + signatureLength, data.Length - 4 - signatureLength);
+                    RSAParameters parameters = new RSAParameters();
+                    parameters.Modulus = CustomRsa.DefaultKeyBytes;
+                    parameters.Exponent = new byte[] { 1, 0, 1 };
+                    CustomRsa rsa = new CustomRsa();
+                    rsa.ImportParameters(parameters);
+                    RSAPKCS1SignatureDeformatter deformatter = new RSAPKCS1SignatureDeformatter(rsa);
+                    deformatter.SetHashAlgorithm("SHA256");
+                    return deformatter.VerifySignature(hash, signature);
+                }
+                catch
+                {
+                    return false;
+                }
+            }
+            internal static LicenseRequest Parse(string text)
+            {
+                try
+                {
+                    byte[] data = System.Convert.FromBase64String(text);
+                    if (!IsValidResponse(data)) return null;
+                    int bodyStart = 4 + System.BitConverter.ToInt32(data, 0);
+                    string body = System.Text.Encoding.UTF8.GetString(data, bodyStart, data.Length - bodyStart);
+                    LicenseRequest request = new LicenseRequest();
+                    foreach (string line in body.Split(new char[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries))
+                    {
+                        int separator = line.IndexOf('=');
+                        System.Reflection.FieldInfo field = separator > 0 ? typeof(LicenseRequest).GetField(line.Substring(0, separator), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic) : null;
+                        if (field != null)
+                            field.SetValue(request, System.Convert.ChangeType(line.Substring(separator + 1), field.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+                    }
+                    return request;
+                }
+                catch
+                {
+                    return null;
+                }
+            }
+        }
+
+        internal class RemoteValidator
+        {
+            private string url;
+            internal RemoteValidator(string url) { this.url = url; }
+            internal byte[] Send(byte[] request)
+            {
+                ActivationServiceClient client = new ActivationServiceClient();
+                client.Url = url;
+                return client.Activate(request);
             }
         }
 
@@ -535,10 +681,10 @@ namespace Licensing
                 {
                     if ((((settings.UseTriggerThreshold) && (trigger.threshold <= trigger.count)) || ((!settings.UseTriggerThreshold) && (trigger.count > 0))))
                     {
-                        if (settings != null && settings.IsEvaluation) ApplicationEvents.Instance().SetStatus(ValidationStatus.EvaluationExpired);
-                        else ApplicationEvents.Instance().SetStatus(ValidationStatus.Expired);
-                        if (ApplicationEvents.Instance().GetStorageKind() == Storage.StorageKind.HardDisk) ApplicationEvents.Instance().SaveToDisk(ApplicationEvents.Instance().GetStatus());
-                        if (ApplicationEvents.Instance().GetStorageKind() == Storage.StorageKind.ExternalAssembly) ApplicationEvents.Instance().SaveToAssembly(ApplicationEvents.Instance().GetStatus());
+                        if (settings != null && settings.IsEvaluation) ApplicationEvents.Instance().WriteProductType(ValidationStatus.EvaluationExpired);
+                        else ApplicationEvents.Instance().WriteProductType(ValidationStatus.Expired);
+                        if (ApplicationEvents.Instance().ReadStorageKind() == Storage.StorageKind.HardDisk) ApplicationEvents.Instance().WriteTertiaryType(ApplicationEvents.Instance().ReadEffectiveType());
+                        if (ApplicationEvents.Instance().ReadStorageKind() == Storage.StorageKind.ExternalAssembly) ApplicationEvents.Instance().WriteTertiaryType(ApplicationEvents.Instance().ReadEffectiveType());
                         if (settings.ShowTriggerMessage)
                         {
                             if (settings.ExitOnExpiry)
@@ -610,14 +756,14 @@ namespace Licensing
                             {
                                 if (settings != null && settings.IsEvaluation)
                                 {
-                                    ApplicationEvents.Instance().SetStatus(ValidationStatus.EvaluationExpired);
+                                    ApplicationEvents.Instance().WriteProductType(ValidationStatus.EvaluationExpired);
                                 }
                                 else
-                                    ApplicationEvents.Instance().SetStatus(ValidationStatus.Expired);
-                                if (ApplicationEvents.Instance().GetStorageKind() == Storage.StorageKind.HardDisk)
-                                    ApplicationEvents.Instance().SaveToDisk(((ApplicationEvents.Instance().GetStatus())));
-                                if (ApplicationEvents.Instance().GetStorageKind() == Storage.StorageKind.ExternalAssembly)
-                                    ApplicationEvents.Instance().SaveToAssembly(((ApplicationEvents.Instance().GetStatus())));
+                                    ApplicationEvents.Instance().WriteProductType(ValidationStatus.Expired);
+                                if (ApplicationEvents.Instance().ReadStorageKind() == Storage.StorageKind.HardDisk)
+                                    ApplicationEvents.Instance().WriteTertiaryType(((ApplicationEvents.Instance().ReadEffectiveType())));
+                                if (ApplicationEvents.Instance().ReadStorageKind() == Storage.StorageKind.ExternalAssembly)
+                                    ApplicationEvents.Instance().WriteTertiaryType(((ApplicationEvents.Instance().ReadEffectiveType())));
                                 CheckTimer.Dispose();
                                 if (((settings.ShowExpirationDateMessage)))
                                 {
@@ -685,7 +831,7 @@ namespace Licensing
                             state.DaysUsed += System.Math.Abs(System.DateTime.Now.Subtract(state.LastDay).Days);
                         today = new System.DateTime(System.DateTime.Now.Year, System.DateTime.Now.Month, System.DateTime.Now.Day);
                         state.LastDay = today;
-                        ApplicationEvents.Instance().SetDaysUsed(state.DaysUsed);
+                        ApplicationEvents.Instance().ExpirationDays = state.DaysUsed;
                         ActivationLicenseProvider.SaveLicense(ref state, targetType, true, null);
                     }
                     if (((state.DaysUsed) > (settings.DayLimit)))
@@ -701,14 +847,14 @@ namespace Licensing
                             {
                                 if (settings != null && settings.IsEvaluation)
                                 {
-                                    ApplicationEvents.Instance().SetStatus(ValidationStatus.EvaluationExpired);
+                                    ApplicationEvents.Instance().WriteProductType(ValidationStatus.EvaluationExpired);
                                 }
                                 else
-                                    ApplicationEvents.Instance().SetStatus(ValidationStatus.Expired);
-                                if (ApplicationEvents.Instance().GetStorageKind() == Storage.StorageKind.HardDisk)
-                                    ApplicationEvents.Instance().SaveToDisk(((ApplicationEvents.Instance().GetStatus())));
-                                if (ApplicationEvents.Instance().GetStorageKind() == Storage.StorageKind.ExternalAssembly)
-                                    ApplicationEvents.Instance().SaveToAssembly(((ApplicationEvents.Instance().GetStatus())));
+                                    ApplicationEvents.Instance().WriteProductType(ValidationStatus.Expired);
+                                if (ApplicationEvents.Instance().ReadStorageKind() == Storage.StorageKind.HardDisk)
+                                    ApplicationEvents.Instance().WriteTertiaryType(((ApplicationEvents.Instance().ReadEffectiveType())));
+                                if (ApplicationEvents.Instance().ReadStorageKind() == Storage.StorageKind.ExternalAssembly)
+                                    ApplicationEvents.Instance().WriteTertiaryType(((ApplicationEvents.Instance().ReadEffectiveType())));
                                 CheckTimer.Dispose();
                                 if ((settings.ShowDayLimitMessage))
                                 {
@@ -771,7 +917,7 @@ namespace Licensing
                 {
                     System.Threading.Monitor.Enter(ActivationLicenseProvider.SyncRoot, ref lockTaken);
                     state.UseCount++;
-                    ApplicationEvents.Instance().SetUseCount(state.UseCount);
+                    ApplicationEvents.Instance().Executions = state.UseCount;
                     ActivationLicenseProvider.SaveLicense(ref state, targetType, true, null);
                     if ((state.UseCount >= settings.UseLimit))
                     {
@@ -784,14 +930,14 @@ namespace Licensing
                         {
                             if (settings != null && settings.IsEvaluation)
                             {
-                                ApplicationEvents.Instance().SetStatus(ValidationStatus.EvaluationExpired);
+                                ApplicationEvents.Instance().WriteProductType(ValidationStatus.EvaluationExpired);
                             }
                             else
-                                ApplicationEvents.Instance().SetStatus(ValidationStatus.Expired);
-                            if (ApplicationEvents.Instance().GetStorageKind() == Storage.StorageKind.HardDisk)
-                                ApplicationEvents.Instance().SaveToDisk(((ApplicationEvents.Instance().GetStatus())));
-                            if (ApplicationEvents.Instance().GetStorageKind() == Storage.StorageKind.ExternalAssembly)
-                                ApplicationEvents.Instance().SaveToAssembly(((ApplicationEvents.Instance().GetStatus())));
+                                ApplicationEvents.Instance().WriteProductType(ValidationStatus.Expired);
+                            if (ApplicationEvents.Instance().ReadStorageKind() == Storage.StorageKind.HardDisk)
+                                ApplicationEvents.Instance().WriteTertiaryType(((ApplicationEvents.Instance().ReadEffectiveType())));
+                            if (ApplicationEvents.Instance().ReadStorageKind() == Storage.StorageKind.ExternalAssembly)
+                                ApplicationEvents.Instance().WriteTertiaryType(((ApplicationEvents.Instance().ReadEffectiveType())));
                             CheckTimer.Dispose();
                             if ((settings.ShowUseLimitMessage))
                             {
@@ -864,7 +1010,33 @@ namespace Licensing
             internal BigNumber CrtExponentQ;
             internal BigNumber CrtCoefficient;
             internal BigNumber PrivateExponent;
+            static CustomRsa()
+            {
+                // A placeholder modulus, drawn anew at each start: the vendor's public key is not part
+                // of this build, so no key pair matches it and no licence verifies.
+                DefaultKeyBytes = new byte[256];
+                RandomNumberGenerator.Create().GetBytes(DefaultKeyBytes);
+                DefaultKeyBytes[0] |= 0x80;
+                DefaultKeyBytes[255] |= 0x01;
+            }
             public CustomRsa() { KeySizeBytes = 256; }
+            public override int KeySize { get { return KeySizeBytes * 8; } }
+            // Mono's PKCS#1 check drops a signature's leading zero bytes before it calls this, so they
+            // are put back to give the key's length.
+            public override byte[] EncryptValue(byte[] rgb) { return PublicTransform(PadToLength(rgb, KeySizeBytes)); }
+            internal static bool ReadParameter(System.Xml.XmlTextReader reader, string elementName, string name, ref BigNumber value)
+            {
+                if (elementName != name) return false;
+                value = new BigNumber(System.Convert.FromBase64String(reader.ReadString()));
+                return true;
+            }
+            internal static byte[] PadToLength(byte[] bytes, int length)
+            {
+                if (bytes.Length >= length) return bytes;
+                byte[] padded = new byte[length];
+                System.Array.Copy(bytes, 0, padded, length - bytes.Length, bytes.Length);
+                return padded;
+            }
             public CustomRsa(int keySizeBits) { KeySizeBytes = (keySizeBits / 8); }
             public override void FromXmlString(string xml)
             {

@@ -3,12 +3,15 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
 using System.Timers;
 using Microsoft.Win32;
+using Storage;
 
 namespace Licensing
 {
@@ -216,7 +219,7 @@ namespace Licensing
 				ulong nonceValue = BitConverter.ToUInt64(nonce, 0);
 				byte[] machineKey = Encoding.Unicode.GetBytes(ks(true, true, true, true, true, true, true));
 				string storedMachineKey = kn();
-				if (storedMachineKey != null && storedMachineKey.Length > 0 && storedMachineKey != Utilities.eq(748))
+				if (storedMachineKey != null && storedMachineKey.Length > 0 && storedMachineKey != Utilities.GetString(748))
 				{
 					machineKey = Encoding.Unicode.GetBytes(storedMachineKey);
 				}
@@ -233,7 +236,7 @@ namespace Licensing
 				Array.Copy(machineKey, 0, message, 14, machineKey.Length);
 				Array.Copy(payload, 0, message, 14 + machineKey.Length, payload.Length);
 				RemoteValidator validator = new RemoteValidator(serverRequest.pa);
-				byte[] reply = validator.sh(message);
+				byte[] reply = validator.Send(message);
 				// A first byte of 1 is checked before the reply is decrypted and counts as a
 				// rejection, not an error.
 				if (reply != null && reply.Length > 0 && reply[0] == 1)
@@ -255,7 +258,7 @@ namespace Licensing
 					return false;
 				}
 				byte[] decrypted = new byte[0];
-				SymmetricAlgorithm symmetricAlgorithm = Utilities.em();
+				SymmetricAlgorithm symmetricAlgorithm = Utilities.CreateCipher();
 				symmetricAlgorithm.Mode = CipherMode.CBC;
 				ICryptoTransform transform = symmetricAlgorithm.CreateDecryptor(key, iv);
 				MemoryStream memoryStream = new MemoryStream();
@@ -266,7 +269,7 @@ namespace Licensing
 				decrypted = memoryStream.ToArray();
 				memoryStream.Close();
 				cryptoStream.Close();
-				if (clientRequest.ru(decrypted))
+				if (LicenseRequest.IsValidResponse(decrypted))
 				{
 					MemoryStream replyStream = new MemoryStream(decrypted);
 					BinaryReader binaryReader = new BinaryReader(replyStream);
@@ -371,7 +374,7 @@ namespace Licensing
 				ulong nonceValue = BitConverter.ToUInt64(nonce, 0);
 				byte[] machineKey = Encoding.Unicode.GetBytes(ks(true, true, true, true, true, true, true));
 				string storedMachineKey = kn();
-				if (storedMachineKey != null && storedMachineKey.Length > 0 && storedMachineKey != Utilities.eq(748))
+				if (storedMachineKey != null && storedMachineKey.Length > 0 && storedMachineKey != Utilities.GetString(748))
 				{
 					machineKey = Encoding.Unicode.GetBytes(storedMachineKey);
 				}
@@ -414,7 +417,7 @@ namespace Licensing
 					return false;
 				}
 				byte[] signedReply = reply;
-				if (LicenseRequest.rx(signedReply))
+				if (LicenseRequest.IsValidResponse(signedReply))
 				{
 					MemoryStream memoryStream = new MemoryStream(signedReply);
 					BinaryReader binaryReader = new BinaryReader(memoryStream);
@@ -505,7 +508,7 @@ namespace Licensing
 				{
 					storeName = ku(false);
 					ReadRegistryLicense(ref license, null, storeName);
-					ReadAssemblyLicense(ref license, Type.GetTypeFromHandle(ResourceTypeLocator.e53w34m968awCm9P85taUZe(33554474)), storeName);
+					ReadAssemblyLicense(ref license, Type.GetTypeFromHandle(ResourceTypeLocator.ResolveTypeHandle(33554474)), storeName);
 					ReadLicenseFile(ref license, null, storeName);
 					// A forced refresh never uses the stored key; it always rebuilds and saves
 					// one. Fewer than three parts throw into the catch, leaving loaded false.
@@ -558,9 +561,9 @@ namespace Licensing
 					{
 						license = new LicenseData();
 					}
-					license.og = string.Concat(keyPrefix, Utilities.eq(172), keyMiddle, Utilities.eq(172), keySuffix);
+					license.og = string.Concat(keyPrefix, Utilities.GetString(172), keyMiddle, Utilities.GetString(172), keySuffix);
 					license.oh = Convert.ToBase64String(Encoding.Unicode.GetBytes(productCode));
-					SaveLicense(ref license, Type.GetTypeFromHandle(ResourceTypeLocator.e53w34m968awCm9P85taUZe(33554474)), false, storeName);
+					SaveLicense(ref license, Type.GetTypeFromHandle(ResourceTypeLocator.ResolveTypeHandle(33554474)), false, storeName);
 				}
 				bool lockTaken = false;
 				try
@@ -757,7 +760,7 @@ namespace Licensing
 							expected = kn();
 							// The stored key counts only on an exact full match that is not the
 							// eq(748) marker.
-							if (request.pu == expected && expected != Utilities.eq(748))
+							if (request.pu == expected && expected != Utilities.GetString(748))
 							{
 								mismatches = 0;
 							}
@@ -790,7 +793,7 @@ namespace Licensing
 			{
 				string primaryPath = StorePaths.mg;
 				string secondaryPath = StorePaths.mj;
-				string keyName = name + Utilities.eq(172);
+				string keyName = name + Utilities.GetString(172);
 				RegistryKey root = null;
 				root = Registry.CurrentUser;
 				RegistryKey registryKey = null;
@@ -810,7 +813,7 @@ namespace Licensing
 				{
 					LicenseData candidate = new LicenseData();
 					// If oj throws, license is left unchanged.
-					candidate.oj((string)registryKey.GetValue(Utilities.eq(752)), SecretKey, SecretIv);
+					candidate.oj((string)registryKey.GetValue(Utilities.GetString(752)), SecretKey, SecretIv);
 					if (license == null)
 					{
 						license = candidate;
@@ -874,7 +877,7 @@ namespace Licensing
 				{
 					try
 					{
-						if (driveInfo.IsReady && driveInfo.DriveFormat == Utilities.eq(756) && driveInfo.DriveType.ToString().ToUpper() == Utilities.eq(760))
+						if (driveInfo.IsReady && driveInfo.DriveFormat == Utilities.GetString(756) && driveInfo.DriveType.ToString().ToUpper() == Utilities.GetString(760))
 						{
 							ScanDirectoryLicense(driveInfo.Name, fileName, startLetter, ref license);
 						}
@@ -906,7 +909,7 @@ namespace Licensing
 					string[] directories = Directory.GetDirectories(root, Encoding.ASCII.GetString(new byte[]
 					{
 						letter
-					}) + Utilities.eq(764));
+					}) + Utilities.GetString(764));
 					if (directories != null && directories.Length > 0)
 					{
 						try
@@ -998,7 +1001,7 @@ namespace Licensing
 				try
 				{
 					string basePath = StorePaths.mg;
-					string keyName = AlternateLicenseName + Utilities.eq(172);
+					string keyName = AlternateLicenseName + Utilities.GetString(172);
 					RegistryKey root = Registry.CurrentUser;
 					// Created if missing, then reopened writable, because the first open is
 					// read-only.
@@ -1013,7 +1016,7 @@ namespace Licensing
 					if (registryKey != null)
 					{
 						string encoded = license.op(SecretKey, SecretIv);
-						registryKey.SetValue(Utilities.eq(752), encoded);
+						registryKey.SetValue(Utilities.GetString(752), encoded);
 						registryKey.Close();
 					}
 				}
@@ -1024,7 +1027,7 @@ namespace Licensing
 			try
 			{
 				string basePath = StorePaths.mg;
-				string keyName = fileName + Utilities.eq(172);
+				string keyName = fileName + Utilities.GetString(172);
 				RegistryKey root = Registry.CurrentUser;
 				RegistryKey registryKey = root.OpenSubKey(basePath + keyName, false);
 				if (registryKey == null)
@@ -1037,7 +1040,7 @@ namespace Licensing
 				if (registryKey != null)
 				{
 					string encoded = license.op(SecretKey, SecretIv);
-					registryKey.SetValue(Utilities.eq(752), encoded);
+					registryKey.SetValue(Utilities.GetString(752), encoded);
 					registryKey.Close();
 				}
 			}
@@ -1070,7 +1073,7 @@ namespace Licensing
 				{
 					try
 					{
-						if (driveInfo.IsReady && driveInfo.DriveFormat == Utilities.eq(756) && driveInfo.DriveType.ToString().ToUpper() == Utilities.eq(760))
+						if (driveInfo.IsReady && driveInfo.DriveFormat == Utilities.GetString(756) && driveInfo.DriveType.ToString().ToUpper() == Utilities.GetString(760))
 						{
 							WriteLicenseToDirectory(driveInfo.Name, fileName, encoded, startLetter);
 						}
@@ -1112,7 +1115,7 @@ namespace Licensing
 					string[] directories = Directory.GetDirectories(root, Encoding.ASCII.GetString(new byte[]
 					{
 						letter
-					}) + Utilities.eq(764));
+					}) + Utilities.GetString(764));
 					// Unlike the scan, a failed write moves on to the next letter; only a
 					// successful write stops the loop.
 					if (directories != null && directories.Length > 0)
@@ -1131,6 +1134,308 @@ namespace Licensing
 			catch (Exception ex2)
 			{
 			}
+		}
+
+		uint randomState0 = (uint)Environment.TickCount | 1U;
+		uint randomState1 = 362436069U;
+		uint randomState2 = 521288629U;
+		uint randomState3 = 88675123U;
+		uint randomOutput;
+		uint randomMask = 1U;
+		static readonly ActivationLicenseProvider generator = new ActivationLicenseProvider();
+		static DateTime lastCheck;
+		static bool exitHooked;
+		static bool initialized;
+		static bool timerStarted;
+		static bool exitHandled;
+		static readonly object syncLock = new object();
+		internal static readonly object SyncRoot = new object();
+		static string keyPrefix;
+		static string keyMiddle;
+		static string keySuffix;
+		static string productCode = "";
+		static string overrideKey;
+		static string configuredKey;
+		static string fallbackKey;
+		static System.Timers.Timer clockTimer;
+		internal static string DefaultLicenseName = "License.lic";
+		internal static string AlternateLicenseName = "License.bak";
+		internal static byte[] SecretKey = { 0x3A, 0x91, 0x5C, 0x07, 0xE2, 0x48, 0xB6, 0x1F, 0x6D, 0xA3, 0x29, 0xF0, 0x84, 0x17, 0xCE, 0x52, 0x0B, 0x7E, 0xD9, 0x63, 0x35, 0xAF, 0x12, 0x8C, 0xE7, 0x40, 0x9B, 0x26, 0x71, 0xDA, 0x58, 0xC4 };
+		internal static byte[] SecretIv = { 0x9E, 0x24, 0x6B, 0xD1, 0x0F, 0x83, 0x5A, 0xC7, 0x31, 0xEC, 0x76, 0x18, 0xB4, 0x4D, 0xA9, 0x02 };
+		internal static bool ReminderEnabled = true;
+		internal static int ReminderDelay = 30000;
+
+		[DllImport("kernel32")]
+		internal static extern bool TerminateProcess(IntPtr process, uint exitCode);
+
+		[DllImport("kernel32")]
+		internal static extern IntPtr GetCurrentProcess();
+
+		[DllImport("user32")]
+		internal static extern bool EnableWindow(IntPtr window, bool enable);
+
+		[DllImport("user32", CharSet = CharSet.Unicode)]
+		static extern int MessageBox(IntPtr window, string text, string caption, uint type);
+
+		internal static void ShowMessage(string message)
+		{
+			MessageBox(Process.GetCurrentProcess().MainWindowHandle, message, "BELTENIA", 0U);
+		}
+
+		static int ir()
+		{
+			return generator.NextInt();
+		}
+
+		/// <summary>
+		/// The start that LicenseManager calls: reads the stored licence, checks its signature,
+		/// machine key and licence server, and refuses unless all of them pass.
+		/// </summary>
+		public override License GetLicense(System.ComponentModel.LicenseContext context, Type type, object instance, bool allowExceptions)
+		{
+			Refresh(false);
+			LicenseData record = null;
+			bool lockTaken = false;
+			try
+			{
+				Monitor.Enter(SyncRoot, ref lockTaken);
+				ReadLicense(ref record, null, true);
+				ReadAssemblyLicense(ref record, type, null);
+				LoadLicense(ref record, null, true);
+				if (record == null)
+				{
+					record = new LicenseData();
+				}
+			}
+			finally
+			{
+				if (lockTaken)
+				{
+					Monitor.Exit(SyncRoot);
+				}
+			}
+			LicenseRequest request = LicenseRequest.Parse(record.od);
+			ValidationStatus status = ValidationStatus.Invalid;
+			bool accepted = false;
+			bool segment1 = false, segment2 = false, segment3 = false, segment4 = false, segment5 = false, segment6 = false;
+			if (request != null && (request.pu.Length != 29 || MatchesKey(request.pw, request, ref segment2, ref segment3, ref segment4, ref segment5, ref segment1, ref segment6)))
+			{
+				string sessionKey;
+				if (request.pb.Length > 0)
+				{
+					accepted = ValidateOnline(SecretKey, SecretIv, request, request, ref status, false, true, out sessionKey, SecurityMode.None, null);
+				}
+				else if (request.pa.Length > 0)
+				{
+					accepted = ValidateOffline(SecretKey, SecretIv, Encoding.Unicode.GetBytes(record.od), request, request, ref status, false);
+				}
+				else
+				{
+					accepted = true;
+				}
+			}
+			LicenseModel.LicenseContext licenseContext = ApplicationEvents.Instance();
+			if (!accepted)
+			{
+				licenseContext.WriteValid(false);
+				licenseContext.WriteProductType(status);
+				if (allowExceptions)
+				{
+					// The (type, instance) form reads the instance's type, so a check by type alone
+					// (LicenseManager.Validate(Type)) takes the form without it.
+					throw instance == null ? new LicenseException(type) : new LicenseException(type, instance);
+				}
+				return null;
+			}
+			licenseContext.WriteValid(true);
+			licenseContext.WriteNetworked(request.pb.Length > 0);
+			licenseContext.WriteStorageKind(StorageKind.HardDisk);
+			licenseContext.WriteTrial(request.IsEvaluation);
+			TriggerCounter counter = new TriggerCounter();
+			bool hasExpirationDate = request.ExpirationDate != default(DateTime);
+			counter.threshold = (hasExpirationDate ? 1 : 0) + (request.DayLimit > 0 ? 1 : 0) + (request.UseLimit > 0 ? 1 : 0);
+			if (hasExpirationDate)
+			{
+				ExpirationDateTimer.Instance = new ExpirationDateTimer(request, record, type, SecretKey, SecretIv);
+				ExpirationDateTimer.Instance.counter = counter;
+				ExpirationDateTimer.Instance.CheckTimer = new System.Threading.Timer(new TimerCallback(ExpirationDateTimer.Instance.OnCheckTick), null, 0, 60000);
+			}
+			if (request.DayLimit > 0)
+			{
+				ExpirationDayTimer.Instance = new ExpirationDayTimer(request, record, type, SecretKey, SecretIv);
+				ExpirationDayTimer.Instance.counter = counter;
+				ExpirationDayTimer.Instance.CheckTimer = new System.Threading.Timer(new TimerCallback(ExpirationDayTimer.Instance.OnCheckTick), null, 0, 60000);
+			}
+			if (request.UseLimit > 0)
+			{
+				UsageCountTimer.Instance = new UsageCountTimer(request, record, type, SecretKey, SecretIv);
+				UsageCountTimer.Instance.counter = counter;
+				UsageCountTimer.Instance.CheckTimer = new System.Threading.Timer(new TimerCallback(UsageCountTimer.Instance.OnUseTick), null, 0, Timeout.Infinite);
+			}
+			if (request.IsEvaluation)
+			{
+				lastCheck = DateTime.Now;
+				clockTimer = new System.Timers.Timer(5000);
+				clockTimer.Elapsed += CheckClockTamper;
+				clockTimer.Start();
+			}
+			return new ProviderLicense(instance, record.od);
+		}
+
+		internal static string ku(bool refresh)
+		{
+			if (refresh)
+			{
+				Refresh(false);
+			}
+			return "Machine.key";
+		}
+
+		internal static string kn()
+		{
+			return productCode;
+		}
+
+		internal static string kx(string folder, string fileName)
+		{
+			string path = Path.Combine(folder, fileName);
+			if (!File.Exists(path))
+			{
+				return null;
+			}
+			return File.ReadAllText(path);
+		}
+
+		internal static void kw(string folder, string fileName, string text)
+		{
+			File.WriteAllText(Path.Combine(folder, fileName), text);
+		}
+
+		internal static byte[] la(string path)
+		{
+			return File.ReadAllBytes(path);
+		}
+
+		internal static string km(bool pf, bool pg, bool pn, bool pe, bool ph, bool pi, bool stored)
+		{
+			return MachineKey(1, keyPrefix, pf, pg, pn, pe, ph, pi, stored);
+		}
+
+		internal static string kq(bool pf, bool pg, bool pn, bool pe, bool ph, bool pi, bool stored)
+		{
+			return MachineKey(2, keyMiddle, pf, pg, pn, pe, ph, pi, stored);
+		}
+
+		internal static string ks(bool pf, bool pg, bool pn, bool pe, bool ph, bool pi, bool stored)
+		{
+			return MachineKey(3, keySuffix, pf, pg, pn, pe, ph, pi, stored);
+		}
+
+		/// <summary>
+		/// Six groups of four hex digits, in the order ph, pf, pg, pn, pe, pi. A group whose flag
+		/// is off is 0000; with stored set, the groups come from the key Refresh kept, where it has
+		/// the full length.
+		/// </summary>
+		private static string MachineKey(int version, string kept, bool pf, bool pg, bool pn, bool pe, bool ph, bool pi, bool stored)
+		{
+			bool[] flags = { ph, pf, pg, pn, pe, pi };
+			bool useKept = stored && kept != null && kept.Length == 29;
+			string[] groups = new string[6];
+			for (int i = 0; i < 6; i++)
+			{
+				if (!flags[i])
+				{
+					groups[i] = "0000";
+				}
+				else if (useKept)
+				{
+					groups[i] = kept.Substring(i * 5, 4);
+				}
+				else
+				{
+					groups[i] = KeyGroup(version, MachineProperty(i));
+				}
+			}
+			return string.Join("-", groups);
+		}
+
+		private static string KeyGroup(int version, string property)
+		{
+			using (MD5 md5 = MD5.Create())
+			{
+				byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(version + property));
+				return hash[0].ToString("X2") + hash[1].ToString("X2");
+			}
+		}
+
+		private static string MachineProperty(int group)
+		{
+			switch (group)
+			{
+				case 0:
+					return Environment.MachineName;
+				case 1:
+					return Environment.ProcessorCount + "/" + Environment.Is64BitOperatingSystem;
+				case 2:
+					string[] adapters = AdapterAddresses();
+					return adapters.Length > 0 ? adapters[0] : "";
+				case 3:
+					return Environment.OSVersion.VersionString;
+				case 4:
+					string[] drives = FixedDrives();
+					return drives.Length > 0 ? drives[0] : "";
+				default:
+					return Environment.UserName;
+			}
+		}
+
+		private static string[] AdapterAddresses()
+		{
+			System.Collections.Generic.List<string> addresses = new System.Collections.Generic.List<string>();
+			try
+			{
+				foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+				{
+					string address = adapter.GetPhysicalAddress().ToString();
+					if (adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback && address.Length > 0)
+					{
+						addresses.Add(address);
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+			}
+			return addresses.ToArray();
+		}
+
+		private static string[] FixedDrives()
+		{
+			System.Collections.Generic.List<string> drives = new System.Collections.Generic.List<string>();
+			foreach (DriveInfo drive in DriveInfo.GetDrives())
+			{
+				try
+				{
+					if (drive.IsReady && drive.DriveType == DriveType.Fixed)
+					{
+						drives.Add(drive.Name + drive.TotalSize);
+					}
+				}
+				catch (Exception ex)
+				{
+				}
+			}
+			return drives.ToArray();
+		}
+
+		internal static bool ln(string group)
+		{
+			return Array.Exists(AdapterAddresses(), address => KeyGroup(3, address) == group);
+		}
+
+		internal static bool lv(string group)
+		{
+			return Array.Exists(FixedDrives(), drive => KeyGroup(3, drive) == group);
 		}
 	}
 }
