@@ -103,8 +103,10 @@ namespace BELTENIA.Tests
             request.pw = 1;
             Assert.False(Matches(0, request));
             Assert.True(Matches(1, request));
-
+            // With pw below the count, the other versions of the key are tried and their count stands.
             request.pw = 0;
+            Assert.False(Matches(1, request));
+
             request.ph = false;
             Assert.True(Matches(0, request));
         }
