@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Text;
+using System.Threading;
 using Xunit;
 using Provider = Licensing.ActivationLicenseProvider;
 
@@ -46,9 +47,7 @@ namespace BELTENIA.Tests
         public void TheLicenceServersRefusalAndAbsenceBothFail()
         {
             string url = "net.tcp://127.0.0.1:" + FreePort() + "/license";
-            ServiceHost host = new ServiceHost(new RefusingLicenseService());
-            host.AddServiceEndpoint(typeof(ILicenseService), new NetTcpBinding(SecurityMode.None), url);
-            host.Open();
+            ServiceHost host = RefusingHost(url);
             try
             {
                 Provider.LicenseRequest request = new Provider.LicenseRequest();
@@ -73,6 +72,54 @@ namespace BELTENIA.Tests
             Assert.Equal(ValidationStatus.Invalid, onlineStatus);
             Assert.False(Provider.ValidateOffline(Provider.SecretKey, Provider.SecretIv, new byte[16], absent, absent, ref offlineStatus, true));
             Assert.Equal(ValidationStatus.Invalid, offlineStatus);
+        }
+
+        [Fact]
+        public void AHeartbeatSessionWhoseServerHasNotSignedAReplyWithinItsTimeoutIsLost()
+        {
+            string url = "net.tcp://127.0.0.1:" + FreePort() + "/license";
+            ServiceHost host = RefusingHost(url);
+            ChannelFactory<ILicenseService> factory = new ChannelFactory<ILicenseService>(new NetTcpBinding(SecurityMode.None), url);
+            LicenseModel.LicenseContext context = ApplicationEvents.Instance();
+            int lost = 0;
+            EventHandler onLost = (sender, args) => lost++;
+            ApplicationEvents.LicenseLost += onLost;
+            try
+            {
+                context.WriteNetworked(true);
+                context.WriteSecondaryType(ValidationStatus.z5Q);
+                Provider.ChannelSession.ClearSessions();
+                Provider.ChannelSession kept = new Provider.ChannelSession(1, new byte[16], Guid.NewGuid(), 60, "", 0, new Provider.LicenseRequest(), factory.CreateChannel(), factory);
+                Provider.ChannelSession timedOut = new Provider.ChannelSession(2, new byte[16], Guid.NewGuid(), 0, "", 0, new Provider.LicenseRequest(), factory.CreateChannel(), factory);
+                Provider.ChannelSession.RegisterSession(kept.SessionKey, kept);
+                Provider.ChannelSession.RegisterSession(timedOut.SessionKey, timedOut);
+                Thread.Sleep(20);
+
+                kept.SendHeartbeat(null);
+                Assert.Equal(ValidationStatus.z5Q, context.ReadSecondaryType());
+                Assert.Equal(0, lost);
+                Assert.Equal(2, Provider.ChannelSession.SessionCount());
+
+                timedOut.SendHeartbeat(null);
+                Assert.Equal(ValidationStatus.ServerTimeout, context.ReadSecondaryType());
+                Assert.Equal(1, lost);
+                Assert.Equal(1, Provider.ChannelSession.SessionCount());
+            }
+            finally
+            {
+                ApplicationEvents.LicenseLost -= onLost;
+                context.WriteNetworked(false);
+                Provider.ChannelSession.CloseAllChannels();
+                host.Close();
+            }
+        }
+
+        private static ServiceHost RefusingHost(string url)
+        {
+            ServiceHost host = new ServiceHost(new RefusingLicenseService());
+            host.AddServiceEndpoint(typeof(ILicenseService), new NetTcpBinding(SecurityMode.None), url);
+            host.Open();
+            return host;
         }
 
         private static int FreePort()

@@ -759,7 +759,7 @@ namespace Licensing
 						{
 							expected = kn();
 							// The stored key counts only on an exact full match that is not the
-							// eq(748) marker.
+							// GetString(748) marker.
 							if (request.pu == expected && expected != Utilities.GetString(748))
 							{
 								mismatches = 0;
