@@ -14,7 +14,9 @@ namespace BELTENIA.Tests
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     public class RefusingLicenseService : ILicenseService
     {
-        public byte[] ProcessLicenseBlob(byte[] data) { return new byte[] { 1 }; }
+        internal byte LastKind;
+
+        public byte[] ProcessLicenseBlob(byte[] data) { LastKind = data[0]; return new byte[] { 1 }; }
     }
 
     public class LicenseCheckTests : IDisposable
@@ -111,6 +113,30 @@ namespace BELTENIA.Tests
                 context.WriteNetworked(false);
                 Provider.ChannelSession.CloseAllChannels();
                 host.Close();
+            }
+        }
+
+        [Fact]
+        public void AtExitEverySessionIsToldEvenWhenAnEarlierOneTimesOut()
+        {
+            RefusingLicenseService timedOutServer = new RefusingLicenseService(), keptServer = new RefusingLicenseService();
+            try
+            {
+                Provider.ChannelSession.ClearSessions();
+                Provider.ChannelSession timedOut = new Provider.ChannelSession(1, new byte[16], Guid.NewGuid(), 0, "", 0, new Provider.LicenseRequest(), timedOutServer, null);
+                Provider.ChannelSession kept = new Provider.ChannelSession(2, new byte[16], Guid.NewGuid(), 60, "", 0, new Provider.LicenseRequest(), keptServer, null);
+                Provider.ChannelSession.RegisterSession(timedOut.SessionKey, timedOut);
+                Provider.ChannelSession.RegisterSession(kept.SessionKey, kept);
+                Thread.Sleep(20);
+
+                Provider.ChannelSession.NotifyAllSessions(true);
+                Assert.Equal(2, timedOutServer.LastKind);
+                Assert.Equal(2, keptServer.LastKind);
+                Assert.Equal(1, Provider.ChannelSession.SessionCount());
+            }
+            finally
+            {
+                Provider.ChannelSession.ClearSessions();
             }
         }
 

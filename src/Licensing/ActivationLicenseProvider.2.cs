@@ -409,7 +409,7 @@ namespace Licensing
                 try
                 {
                     System.Threading.Monitor.Enter(sessions, ref lockTaken);
-                    foreach (System.Collections.Generic.KeyValuePair<string, ChannelSession> entry in sessions)
+                    foreach (System.Collections.Generic.KeyValuePair<string, ChannelSession> entry in new List<KeyValuePair<string, ChannelSession>>(sessions))
                         entry.Value.SendHeartbeat(state);
                 }
                 finally
